@@ -231,7 +231,7 @@ internal sealed class ProxmoxBackups
         PanelActionResult result = await _restorer.RestoreAsync(
             server, backupId, () => _api.RestoreBackupAsync(server.Vm.Node, server.Vm.Vmid, backupId, ct), ct);
         // Only a completed restore is logged. Pending or refused results pass through unlogged.
-        if (result.Outcome == PanelOperationOutcome.Completed)
+        if (result.Outcome == PanelOperationOutcome.Done)
         {
             _logger.LogInformation(
                 "Proxmox VE server {Vmid} of service {ServiceId} restored.", server.Vm.Vmid, service.ServiceId);

@@ -420,8 +420,8 @@ internal sealed class ProxmoxLifecycle(
         var diskChanged = bootSpec is not null && !string.Equals(bootSpec, config.BootDiskSpec, StringComparison.Ordinal);
         return new ProxmoxConfigChange(
             Net0: netChanged,
-            BootDiskKey: diskChanged ? config.BootDisk?.Key : null,
-            BootDiskSpec: diskChanged ? bootSpec : null,
+            DiskKey: diskChanged ? config.BootDisk?.Key : null,
+            DiskSpec: diskChanged ? bootSpec : null,
             CpuLimit: cpuLimit,
             CpuUnits: cpuUnits,
             IpConfig: network.IpConfig,

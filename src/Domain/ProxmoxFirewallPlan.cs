@@ -1,6 +1,6 @@
 namespace Renrelia.Hostpanel.Plugins.Proxmox.Domain;
 
-using Hostpanel.Sdk.Plugins.VirtualServers;
+using global::Hostpanel.Sdk.Plugins.VirtualServers;
 using System.Linq;
 
 /// <summary>

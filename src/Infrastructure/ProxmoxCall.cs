@@ -17,6 +17,12 @@ internal sealed class ProxmoxCall(
     string path,
     IReadOnlyList<KeyValuePair<string, string>> arguments)
 {
+    /// <summary>A call that carries no arguments.</summary>
+    public ProxmoxCall(HttpMethod method, string operation, string path)
+        : this(method, operation, path, [])
+    {
+    }
+
     /// <summary>Gets the HTTP verb.</summary>
     public HttpMethod Method { get; } = method;
 
