@@ -113,7 +113,10 @@ async Task<object> RunAsync(string[] words)
         case "usage": return await provider.GetServerUsageAsync(account!, ct);
         case "images": return await provider.ListImagesAsync(new VirtualServerCatalogContext(server), ct);
         case "plans": return await provider.ListPlansAsync(new VirtualServerCatalogContext(server), ct);
-        case "test": return await provider.TestServerConnectionAsync(new PanelTestConnectionContext(server), ct);
+        case "test":
+            // The connection an administrator entered can be tested: test <token id> <secret> [nossl].
+            var tested = words.Length < 3 ? server : server with { Username = words[1], ApiToken = words[2], UseSsl = words.ElementAtOrDefault(3) != "nossl" };
+            return await provider.TestServerConnectionAsync(new PanelTestConnectionContext(tested), ct);
         case "servers": return await provider.ListServersAsync(new PanelListAccountsContext(server, words.ElementAtOrDefault(1)), ct);
         default: return $"unknown job '{words[0]}'";
     }
