@@ -382,7 +382,7 @@ public sealed class ProxmoxNodeStandIn : HttpMessageHandler
     private HttpResponseMessage Started(string node, string type, int vmid, Func<string?> work, Action? failed = null)
     {
         var upid = $"UPID:{node}:{++_taskCount:X8}:{type}:{Text(vmid)}:panel@pve:";
-        var task = new NodeTask(upid, node, type, work, failed);
+        var task = new NodeTask(node, type, work, failed);
         _tasks[upid] = task;
         if (!HoldTasks)
         {
@@ -492,10 +492,8 @@ public sealed class ProxmoxNodeStandIn : HttpMessageHandler
 
     private sealed class NodeException(string message) : Exception(message);
 
-    private sealed class NodeTask(string upid, string node, string type, Func<string?> work, Action? failed)
+    private sealed class NodeTask(string node, string type, Func<string?> work, Action? failed)
     {
-        public string Upid { get; } = upid;
-
         public string Node { get; } = node;
 
         public string Type { get; } = type;

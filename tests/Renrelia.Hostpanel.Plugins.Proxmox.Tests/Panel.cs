@@ -18,11 +18,11 @@ internal sealed class Panel
 
     private readonly Dictionary<int, string?> _references = [];
 
-    public Panel(string? backupStorage = "local", string secret = "secret", bool useSsl = true, string tokenId = "panel@pve!hp")
+    public Panel(string plans = Plans, string? backupStorage = "local", string secret = "secret", bool useSsl = true, string tokenId = "panel@pve!hp")
     {
         Node.AddTemplate(9000, "debian-12", 1, 1024, 8);
         Node.AddTemplate(9001, "ubuntu-24", 1, 1024, 8);
-        var settings = new Dictionary<string, string?> { ["plans"] = Plans, ["backup_storage"] = backupStorage };
+        var settings = new Dictionary<string, string?> { ["plans"] = plans, ["backup_storage"] = backupStorage };
         Server = new PanelServerConnection(1, "pve.localhost", null, useSsl, tokenId, secret, new PanelServerSettings());
         // No wait is spent on a task that has not finished: one look, then the timeout.
         Provider = new ProxmoxVirtualServerProvider(
