@@ -317,12 +317,7 @@ public sealed class ProxmoxNodeStandIn : HttpMessageHandler
     private HttpResponseMessage Backup(Dictionary<string, string> arguments)
     {
         var vmid = int.Parse(arguments["vmid"], CultureInfo.InvariantCulture);
-        var storage = arguments["storage"];
-        if (storage != Storage)
-        {
-            throw new NodeException($"storage '{storage}' does not exist");
-        }
-
+        var storage = KnownStorage(arguments["storage"]);
         var machine = Machines.TryGetValue(vmid, out var found) ? found : throw new NodeException($"VM {vmid} does not exist");
         var notes = arguments.GetValueOrDefault("notes-template");
         return Started(machine.Node, "vzdump", vmid, () =>
@@ -370,14 +365,13 @@ public sealed class ProxmoxNodeStandIn : HttpMessageHandler
 
     private IEnumerable<Archive> ArchivesOn(string storage, Dictionary<string, string> arguments)
     {
-        if (storage != Storage)
-        {
-            throw new NodeException($"storage '{storage}' does not exist");
-        }
-
-        return Archives.Where(archive => archive.Storage == storage
+        var known = KnownStorage(storage);
+        return Archives.Where(archive => archive.Storage == known
             && (!arguments.TryGetValue("vmid", out var vmid) || Text(archive.Vmid) == vmid));
     }
+
+    private string KnownStorage(string storage) =>
+        storage == Storage ? storage : throw new NodeException($"storage '{storage}' does not exist");
 
     private HttpResponseMessage Started(string node, string type, int vmid, Func<string?> work, Action? failed = null)
     {
