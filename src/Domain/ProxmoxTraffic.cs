@@ -29,13 +29,13 @@ internal static class ProxmoxTraffic
                 continue;
             }
 
-            if (ordered[index].BytesPerSecond is not { } rate || rate < 0)
+            if (ordered[index - 1].BytesPerSecond is not { } rate || rate < 0)
             {
                 continue;
             }
 
-            // Each interval uses the later sample's rate. Example: samples at 0 and 60 with the
-            // second at 100 bytes/s add 6000.
+            // Each interval uses the rate of the sample that starts it. Example: samples at 0 and 60
+            // with the first at 100 bytes/s add 6000.
             total += rate * seconds;
             measured = true;
         }

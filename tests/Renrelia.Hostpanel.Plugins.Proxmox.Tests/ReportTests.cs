@@ -82,13 +82,13 @@ public sealed class ReportTests
     {
         await _panel.CreateAsync();
         _panel.Node.Figures[100] = (0.25, 512L << 20);
-        // The gap from 120 to 150 counts nothing; every other interval counts at its later rate.
+        // The gap from 150 to 180 counts nothing; every other interval counts at the rate of the sample that starts it.
         _panel.Node.Traffic[100] = [(120, 100, 100), (0, 10, 0), (180, 50, 0), (60, 300, 200), (150, null, null)];
 
         var usage = (await _panel.Provider.GetServerUsageAsync(_panel.Account(), default)).Value!;
 
         Assert.Equal(
-            (VirtualServerPowerState.Running, 25.0, 512L << 20, 1024L << 20, 10L << 30, 60 * 500 + 60 * 200 + 30 * 50, 100L << 30),
+            (VirtualServerPowerState.Running, 25.0, 512L << 20, 1024L << 20, 10L << 30, 60 * 10 + 60 * 500 + 30 * 200, 100L << 30),
             (usage.PowerState, usage.CpuPercent, usage.MemoryUsedBytes, usage.MemoryLimitBytes, usage.DiskLimitBytes, usage.TrafficBytes, usage.TrafficLimitBytes));
     }
 
@@ -96,7 +96,7 @@ public sealed class ReportTests
     public async Task Usage_ReportsNoTrafficWhereNoneWasMeasured()
     {
         await _panel.CreateAsync();
-        _panel.Node.Traffic[100] = [(0, 100, 100), (60, null, null)];
+        _panel.Node.Traffic[100] = [(0, null, null), (60, 100, 100)];
 
         var usage = (await _panel.Provider.GetServerUsageAsync(_panel.Account(), default)).Value!;
 
