@@ -394,7 +394,7 @@ internal sealed class ProxmoxLifecycle(
         // MemoryMiB is widened to bytes in long arithmetic because 2048 MiB times 1048576 is
         // 2147483648, one past int.MaxValue. When no catalogued plan matches the remembered
         // sizing, the clone gets no limits rather than a refusal.
-        var plan = ProxmoxPlanCatalogue.Parse(plansText).MatchPlan(sizing.Cores, sizing.MemoryMiB * 1048576L, sizing.DiskBytes);
+        var plan = ProxmoxPlanCatalogue.Parse(plansText).MatchPlan(sizing.Cores, sizing.MemoryMiB * ProxmoxSizes.BytesPerMiB, sizing.DiskBytes);
         return new ProxmoxProvisioning(sizing, plan?.EffectiveLimits ?? ProxmoxPlanLimits.None, network.Read());
     }
 

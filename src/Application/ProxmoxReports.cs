@@ -134,7 +134,7 @@ namespace Renrelia.Hostpanel.Plugins.Proxmox.Application
             // traffic figure.
             long? traffic = ProxmoxTraffic.TotalBytes(await _api.GetTrafficAsync(server.Vm.Node, server.Vm.Vmid, ct));
             ProxmoxPlan? plan = ProxmoxPlanCatalogue.Parse(_plansText)
-                .MatchPlan(server.Config.Cores, server.Config.MemoryMiB * 1048576L, server.Config.BootDisk?.SizeBytes);
+                .MatchPlan(server.Config.Cores, server.Config.MemoryMiB * ProxmoxSizes.BytesPerMiB, server.Config.BootDisk?.SizeBytes);
             return ValueResult<VirtualServerUsage, PanelRefusalReason>.Done(new VirtualServerUsage(
                 PowerStateOf(server, status),
                 PercentOf(status.CpuFraction),

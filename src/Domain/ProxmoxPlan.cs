@@ -8,10 +8,10 @@ internal sealed record ProxmoxPlan(string Name, int Cores, int MemoryMiB, int Di
     public ProxmoxPlanLimits EffectiveLimits => Limits ?? ProxmoxPlanLimits.None;
 
     /// <summary>Memory in binary bytes, which is how the client area displays it.</summary>
-    public long MemoryBytes => (long)MemoryMiB * 1_048_576;
+    public long MemoryBytes => MemoryMiB * ProxmoxSizes.BytesPerMiB;
 
     /// <summary>Disk in binary bytes, which is how the client area displays it.</summary>
-    public long DiskBytes => (long)DiskGiB * 1_073_741_824;
+    public long DiskBytes => DiskGiB * ProxmoxSizes.BytesPerGiB;
 
     /// <summary>The sizing this plan copies onto a VM.</summary>
     public ProxmoxSizing Sizing => new(Cores, MemoryMiB, DiskBytes);

@@ -17,5 +17,5 @@ internal sealed record ProxmoxPlanLimits(
     public static ProxmoxPlanLimits None { get; } = new();
 
     /// <summary>The traffic allowance in binary bytes, which is how the client area reads it.</summary>
-    public long? TrafficBytes => TrafficGiB is { } gib ? gib * (long)1_073_741_824 : null;
+    public long? TrafficBytes => TrafficGiB is { } gib ? gib * ProxmoxSizes.BytesPerGiB : null;
 }
