@@ -351,26 +351,26 @@ public sealed class ProxmoxVirtualServerProvider
         }
 
         // Timing given at construction wins; otherwise it is read from the setting.
-        ProxmoxTiming timing = _timing ?? ProxmoxTiming.FromSetting(GetConfig("task_timeout_seconds"));
+        ProxmoxTiming timing = _timing ?? ProxmoxTiming.FromSetting(GetConfig(ProxmoxConfigKeys.TaskTimeoutSeconds));
 
         // Each placement value falls back to the plugin configuration through SettingOf when the
         // server does not set it.
         var placement = new ProxmoxPlacementSettings(
-            SettingOf(server, "clone_storage"),
-            SettingOf(server, "clone_pool"),
-            SettingOf(server, "clone_target_node"),
-            SettingOf(server, "clone_format"));
+            SettingOf(server, ProxmoxConfigKeys.CloneStorage),
+            SettingOf(server, ProxmoxConfigKeys.ClonePool),
+            SettingOf(server, ProxmoxConfigKeys.CloneTargetNode),
+            SettingOf(server, ProxmoxConfigKeys.CloneFormat));
 
         // Unlike placement, the network values are read from the server settings alone, with no
         // fallback to plugin configuration, so each may be null.
         var network = new ProxmoxNetworkSettings(
-            server.Settings.Get("network_bridge"),
-            server.Settings.Get("network_vlan"),
-            server.Settings.Get("network_firewall"),
-            server.Settings.Get("network_ipv4"),
-            server.Settings.Get("network_ipv6"),
-            server.Settings.Get("network_nameserver"),
-            server.Settings.Get("network_searchdomain"));
+            server.Settings.Get(ProxmoxConfigKeys.NetworkBridge),
+            server.Settings.Get(ProxmoxConfigKeys.NetworkVlan),
+            server.Settings.Get(ProxmoxConfigKeys.NetworkFirewall),
+            server.Settings.Get(ProxmoxConfigKeys.NetworkIpv4),
+            server.Settings.Get(ProxmoxConfigKeys.NetworkIpv6),
+            server.Settings.Get(ProxmoxConfigKeys.NetworkNameserver),
+            server.Settings.Get(ProxmoxConfigKeys.NetworkSearchDomain));
 
         // Marks are keyed by server.ServerId, so servers sharing one plugin store keep separate
         // marks.
@@ -386,14 +386,14 @@ public sealed class ProxmoxVirtualServerProvider
             PlansText(server),
             placement,
             network,
-            SettingOf(server, "backup_storage"),
+            SettingOf(server, ProxmoxConfigKeys.BackupStorage),
             _time,
             timing,
             Logger);
     }
 
     /// <summary>The plan table read from the panel setting.</summary>
-    private string PlansText(PanelServerConnection server) => SettingOf(server, "plans");
+    private string PlansText(PanelServerConnection server) => SettingOf(server, ProxmoxConfigKeys.Plans);
 
     /// <summary>
     /// A server setting wins over the plugin configuration only when Get returns non-null. An empty

@@ -84,10 +84,10 @@ internal sealed record ProxmoxPlacementSettings(
         // Read or AreValid checks them afterwards, and an untrimmed override is trimmed only
         // there.
         return new ProxmoxPlacementSettings(
-            Overridden(Storage, options, "clone_storage"),
-            Overridden(Pool, options, "clone_pool"),
-            Overridden(TargetNode, options, "clone_target_node"),
-            Overridden(Format, options, "clone_format"));
+            Overridden(Storage, options, ProxmoxConfigKeys.CloneStorage),
+            Overridden(Pool, options, ProxmoxConfigKeys.ClonePool),
+            Overridden(TargetNode, options, ProxmoxConfigKeys.CloneTargetNode),
+            Overridden(Format, options, ProxmoxConfigKeys.CloneFormat));
     }
 
     /// <summary>Whether every setting that is set is valid.</summary>
