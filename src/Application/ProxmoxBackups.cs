@@ -162,7 +162,7 @@ internal sealed class ProxmoxBackups
         await _marks.RecordPendingAsync(
             vmid, ProxmoxPendingKind.Backup, new ProxmoxPendingTask(name, task), ct);
         _logger.LogInformation(
-            "Proxmox VE server {Vmid} of service {ServiceId} got a backup started.", vmid, service.ServiceId);
+            ProxmoxLogMessages.BackupStarted, vmid, service.ServiceId);
         return PanelActionResult.Pending();
     }
 
@@ -197,7 +197,7 @@ internal sealed class ProxmoxBackups
         }
 
         _logger.LogInformation(
-            "Proxmox VE server {Vmid} of service {ServiceId} lost a backup.", server.Vm.Vmid, service.ServiceId);
+            ProxmoxLogMessages.BackupDeleted, server.Vm.Vmid, service.ServiceId);
         return PanelActionResult.Done();
     }
 
@@ -234,7 +234,7 @@ internal sealed class ProxmoxBackups
         if (result.Outcome == PanelOperationOutcome.Done)
         {
             _logger.LogInformation(
-                "Proxmox VE server {Vmid} of service {ServiceId} restored.", server.Vm.Vmid, service.ServiceId);
+                ProxmoxLogMessages.Restored, server.Vm.Vmid, service.ServiceId);
         }
 
         return result;

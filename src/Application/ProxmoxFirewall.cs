@@ -92,7 +92,7 @@ internal sealed class ProxmoxFirewall
             return PanelActionResult.AlreadyDone();
         }
 
-        _logger.LogInformation("Proxmox VE server {Vmid} of service {ServiceId} got new firewall rules.", server.Vm.Vmid, service.ServiceId);
+        _logger.LogInformation(ProxmoxLogMessages.FirewallChanged, server.Vm.Vmid, service.ServiceId);
         return PanelActionResult.Done();
     }
 

@@ -76,7 +76,7 @@ internal sealed class ProxmoxLifecycle(
 
         // The clone's node comes from the placement, falling back to the template's node.
         await FinishAsync(target.NodeOf(template.Node), vmid, provisioning, context.RootPassword, context.SshPublicKey, ct);
-        logger.LogInformation("Proxmox VE server {Vmid} created for service {ServiceId}.", vmid, context.Service.ServiceId);
+        logger.LogInformation(ProxmoxLogMessages.Created, vmid, context.Service.ServiceId);
         return ValueResult<VirtualServerInstance, PanelRefusalReason>.Done(Instance(vmid));
     }
 
@@ -175,7 +175,7 @@ internal sealed class ProxmoxLifecycle(
         {
             await power.StartAfterChangeAsync(server, ct);
         }
-        logger.LogInformation("Proxmox VE server {Vmid} of service {ServiceId} moved to another plan.", server.Vm.Vmid, context.Service.ServiceId);
+        logger.LogInformation(ProxmoxLogMessages.PlanChanged, server.Vm.Vmid, context.Service.ServiceId);
         return PanelActionResult.Done();
     }
 
@@ -196,7 +196,7 @@ internal sealed class ProxmoxLifecycle(
         // stays stopped with it.
         var change = new ProxmoxConfigChange(CloudInitPassword: context.NewPassword, CloudInitUser: RootUser);
         await ChangeWhileStoppedAsync(server, change, ct);
-        logger.LogInformation("Proxmox VE server {Vmid} of service {ServiceId} got a new root password.", server.Vm.Vmid, context.Service.ServiceId);
+        logger.LogInformation(ProxmoxLogMessages.PasswordChanged, server.Vm.Vmid, context.Service.ServiceId);
         // Nothing is generated, so no password is handed back.
         return ValueResult<VirtualServerRootPassword, PanelRefusalReason>.Done(new VirtualServerRootPassword(null));
     }
@@ -225,7 +225,7 @@ internal sealed class ProxmoxLifecycle(
         // Marks are cleared only after the delete has finished, so a failed delete keeps them for
         // a retry.
         await marks.ClearAllAsync(server.Vm.Vmid, ct);
-        logger.LogInformation("Proxmox VE server {Vmid} of service {ServiceId} terminated.", server.Vm.Vmid, context.Service.ServiceId);
+        logger.LogInformation(ProxmoxLogMessages.Terminated, server.Vm.Vmid, context.Service.ServiceId);
         return PanelActionResult.Done();
     }
 
@@ -295,7 +295,7 @@ internal sealed class ProxmoxLifecycle(
         // The intent is cleared only here, after the work succeeded. Any failure before this
         // leaves it for the next attempt.
         await marks.ClearRebuildAsync(vmid, ct);
-        logger.LogInformation("Proxmox VE server {Vmid} of service {ServiceId} rebuilt.", vmid, serviceId);
+        logger.LogInformation(ProxmoxLogMessages.Rebuilt, vmid, serviceId);
         return ValueResult<VirtualServerRootPassword, PanelRefusalReason>.Done(new VirtualServerRootPassword(null));
     }
 
@@ -314,12 +314,12 @@ internal sealed class ProxmoxLifecycle(
         }
         catch (OperationCanceledException)
         {
-            logger.LogError("Proxmox VE rebuild of machine {Vmid} for service {ServiceId} stopped after the delete began.", vmid, serviceId);
+            logger.LogError(ProxmoxLogMessages.RebuildIncomplete, vmid, serviceId);
             throw;
         }
         catch (Exception exception)
         {
-            logger.LogError("Proxmox VE rebuild of machine {Vmid} for service {ServiceId} stopped after the delete began.", vmid, serviceId);
+            logger.LogError(ProxmoxLogMessages.RebuildIncomplete, vmid, serviceId);
             throw new ProxmoxRebuildIncompleteException(vmid, serviceId, exception);
         }
     }
@@ -486,14 +486,14 @@ internal sealed class ProxmoxLifecycle(
     /// A configuration with no readable boot disk throws instead of guessing a disk to resize.
     /// </summary>
     private static ProxmoxDisk BootDiskOf(ProxmoxVmConfig config) => config.BootDisk
-        ?? throw new ProxmoxConfigUnreadableException("The machine's configuration names no readable boot disk.");
+        ?? throw new ProxmoxConfigUnreadableException(ProxmoxConfigUnreadableException.NoBootDisk);
 
     private static ProxmoxSizing SizingOf(ProxmoxServer server)
     {
         var disk = BootDiskOf(server.Config);
         return new ProxmoxSizing(
-            server.Config.Cores ?? throw new ProxmoxConfigUnreadableException("The machine's configuration states no processors or memory."),
-            server.Config.MemoryMiB ?? throw new ProxmoxConfigUnreadableException("The machine's configuration states no processors or memory."),
+            server.Config.Cores ?? throw new ProxmoxConfigUnreadableException(ProxmoxConfigUnreadableException.NoSize),
+            server.Config.MemoryMiB ?? throw new ProxmoxConfigUnreadableException(ProxmoxConfigUnreadableException.NoSize),
             disk.SizeBytes);
     }
 

@@ -65,7 +65,7 @@ namespace Renrelia.Hostpanel.Plugins.Proxmox.Application
             }
 
             await StartMachineAsync(server.Vm.Node, server.Vm.Vmid, ct);
-            _logger.LogInformation("Proxmox VE server {Vmid} of service {ServiceId} started.", server.Vm.Vmid, service.ServiceId);
+            _logger.LogInformation(ProxmoxLogMessages.Started, server.Vm.Vmid, service.ServiceId);
             return PanelActionResult.Done();
         }
 
@@ -95,7 +95,7 @@ namespace Renrelia.Hostpanel.Plugins.Proxmox.Application
             // This runs only after the stop is confirmed. If the shutdown task fails, the restart
             // mark stays in place.
             await _marks.ClearAsync(server.Vm.Vmid, ProxmoxMark.RestartPending, ct);
-            _logger.LogInformation("Proxmox VE server {Vmid} of service {ServiceId} stopped.", server.Vm.Vmid, service.ServiceId);
+            _logger.LogInformation(ProxmoxLogMessages.Stopped, server.Vm.Vmid, service.ServiceId);
             return PanelActionResult.Done();
         }
 
@@ -123,7 +123,7 @@ namespace Renrelia.Hostpanel.Plugins.Proxmox.Application
             // Done is reported only after the platform's task finishes.
             ProxmoxTask task = await _api.RebootAsync(server.Vm.Node, server.Vm.Vmid, ct);
             await _waiter.WaitForTaskAsync(task, ct);
-            _logger.LogInformation("Proxmox VE server {Vmid} of service {ServiceId} restarted.", server.Vm.Vmid, service.ServiceId);
+            _logger.LogInformation(ProxmoxLogMessages.Restarted, server.Vm.Vmid, service.ServiceId);
             return PanelActionResult.Done();
         }
 
@@ -159,7 +159,7 @@ namespace Renrelia.Hostpanel.Plugins.Proxmox.Application
             // Dropping the restart mark stops a later change from starting a suspended machine.
             await _marks.ClearAsync(server.Vm.Vmid, ProxmoxMark.RestartPending, ct);
             await EnsureStoppedAsync(server.Vm, ct);
-            _logger.LogInformation("Proxmox VE server {Vmid} of service {ServiceId} suspended.", server.Vm.Vmid, service.ServiceId);
+            _logger.LogInformation(ProxmoxLogMessages.Suspended, server.Vm.Vmid, service.ServiceId);
             return PanelActionResult.Done();
         }
 
@@ -184,7 +184,7 @@ namespace Renrelia.Hostpanel.Plugins.Proxmox.Application
             // Removing the mark does not start the machine. It stays in the power state the
             // suspension left.
             await _marks.ClearAsync(server.Vm.Vmid, ProxmoxMark.Suspended, ct);
-            _logger.LogInformation("Proxmox VE server {Vmid} of service {ServiceId} unsuspended.", server.Vm.Vmid, service.ServiceId);
+            _logger.LogInformation(ProxmoxLogMessages.Unsuspended, server.Vm.Vmid, service.ServiceId);
             return PanelActionResult.Done();
         }
 

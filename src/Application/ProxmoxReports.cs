@@ -169,7 +169,7 @@ namespace Renrelia.Hostpanel.Plugins.Proxmox.Application
             catch (Exception error) when (!ct.IsCancellationRequested)
             {
                 _logger.LogWarning(
-                    "Proxmox VE connection test failed for server {ServerId} ({ErrorType}).", serverId, error.GetType().Name);
+                    ProxmoxLogMessages.ConnectionTestFailed, serverId, error.GetType().Name);
                 return PanelConnectionTestResult.Failed(PanelConnectionOutcome.OutOfService);
             }
         }

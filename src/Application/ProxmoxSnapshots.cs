@@ -77,7 +77,7 @@ internal sealed class ProxmoxSnapshots
 
         var task = await _api.CreateSnapshotAsync(server.Vm.Node, server.Vm.Vmid, name, ct);
         await _waiter.WaitForTaskAsync(task, ct);
-        _logger.LogInformation("Proxmox VE server {Vmid} of service {ServiceId} got a snapshot.",
+        _logger.LogInformation(ProxmoxLogMessages.SnapshotCreated,
             server.Vm.Vmid, service.ServiceId);
         return PanelActionResult.Done();
     }
@@ -102,7 +102,7 @@ internal sealed class ProxmoxSnapshots
 
         var task = await _api.DeleteSnapshotAsync(server.Vm.Node, server.Vm.Vmid, snapshotId, ct);
         await _waiter.WaitForTaskAsync(task, ct);
-        _logger.LogInformation("Proxmox VE server {Vmid} of service {ServiceId} lost a snapshot.",
+        _logger.LogInformation(ProxmoxLogMessages.SnapshotDeleted,
             server.Vm.Vmid, service.ServiceId);
         return PanelActionResult.Done();
     }
@@ -130,7 +130,7 @@ internal sealed class ProxmoxSnapshots
 
         // Only Done is logged. Pending and refused outcomes return without a log line.
         if (result.Outcome == PanelOperationOutcome.Done)
-            _logger.LogInformation("Proxmox VE server {Vmid} of service {ServiceId} restored.",
+            _logger.LogInformation(ProxmoxLogMessages.Restored,
                 server.Vm.Vmid, service.ServiceId);
         return result;
     }

@@ -330,7 +330,7 @@ public sealed class ProxmoxVirtualServerProvider
         {
             // Only the server id is logged, not the token.
             Logger.LogWarning(
-                "Proxmox VE did not accept the token of server {ServerId}.",
+                ProxmoxLogMessages.TokenNotAccepted,
                 server.ServerId);
 
             // This returns the same reason as a server with no credentials, so a rejected token
