@@ -36,17 +36,16 @@ internal sealed class ProxmoxApiClient(HttpClient http, ProxmoxEndpoint endpoint
     /// <inheritdoc />
     public async Task<string> GetVersionAsync(CancellationToken ct)
     {
-        var reply = await SendAsync(Get("GetVersion", "version"), ct);
-        var version = reply.Object?.Text("version")
-            ?? throw Malformed("GetVersion", reply.Status, "the answer holds no version");
-        return version;
+        var reply = await SendAsync(Get(ProxmoxOperations.GetVersion, ProxmoxPaths.Version), ct);
+        return reply.Object?.Text(ProxmoxFields.Version)
+            ?? throw Malformed(ProxmoxOperations.GetVersion, reply.Status, ProxmoxProblems.NoVersion);
     }
 
     /// <inheritdoc />
     public async Task<IReadOnlyList<ProxmoxVm>> ListMachinesAsync(CancellationToken ct)
     {
-        var reply = await SendAsync(Get("ListMachines", "cluster/resources",
-            Pair("type", "vm")), ct);
+        var reply = await SendAsync(Get(ProxmoxOperations.ListMachines, ProxmoxPaths.ClusterResources,
+            Pair(ProxmoxFields.Type, ProxmoxFields.TypeMachines)), ct);
         // Only entries whose type is exactly qemu are kept. All other entries in the answer are
         // dropped.
         return reply.Items
@@ -58,40 +57,40 @@ internal sealed class ProxmoxApiClient(HttpClient http, ProxmoxEndpoint endpoint
     /// <inheritdoc />
     public async Task<ProxmoxVmConfig> GetConfigAsync(string node, int vmid, CancellationToken ct)
     {
-        var reply = await SendAsync(Get("GetConfig", ProxmoxPaths.Config(node, vmid)), ct);
-        var answer = reply.Object ?? throw Malformed("GetConfig", reply.Status, "the answer holds no configuration");
+        var reply = await SendAsync(Get(ProxmoxOperations.GetConfig, ProxmoxPaths.Config(node, vmid)), ct);
+        var answer = reply.Object ?? throw Malformed(ProxmoxOperations.GetConfig, reply.Status, ProxmoxProblems.NoConfiguration);
         var disk = ProxmoxBootDisk.Find(answer.Fields);
         // Any non-empty lock value marks the machine as locked. The disk's value is read only when
         // a boot disk was found, so a configuration without one gives null for both.
-        return new ProxmoxVmConfig(answer.Text("description"), !string.IsNullOrEmpty(answer.Text("lock")),
-            answer.Text("tags"), answer.Integer("cores"), answer.Integer("memory"), disk, answer.Text("net0"),
-            disk is null ? null : answer.Text(disk.Key), answer.Integer("cpulimit"), answer.Integer("cpuunits"));
+        return new ProxmoxVmConfig(answer.Text(ProxmoxFields.Description), !string.IsNullOrEmpty(answer.Text(ProxmoxFields.Lock)),
+            answer.Text(ProxmoxFields.Tags), answer.Integer(ProxmoxFields.Cores), answer.Integer(ProxmoxFields.Memory), disk, answer.Text(ProxmoxFields.Net0),
+            disk is null ? null : answer.Text(disk.Key), answer.Integer(ProxmoxFields.CpuLimit), answer.Integer(ProxmoxFields.CpuUnits));
     }
 
     /// <inheritdoc />
     public async Task<ProxmoxVmStatus> GetStatusAsync(string node, int vmid, CancellationToken ct)
     {
-        var reply = await SendAsync(Get("GetStatus", ProxmoxPaths.Status(node, vmid)), ct);
-        var answer = reply.Object ?? throw Malformed("GetStatus", reply.Status, "the answer holds no status");
-        return new ProxmoxVmStatus(PowerOf(answer.Text("status")), answer.Number("cpu"), answer.Long("mem"),
-            answer.Long("maxmem"), answer.Long("maxdisk"));
+        var reply = await SendAsync(Get(ProxmoxOperations.GetStatus, ProxmoxPaths.Status(node, vmid)), ct);
+        var answer = reply.Object ?? throw Malformed(ProxmoxOperations.GetStatus, reply.Status, ProxmoxProblems.NoStatus);
+        return new ProxmoxVmStatus(PowerOf(answer.Text(ProxmoxFields.Status)), answer.Number(ProxmoxFields.Cpu), answer.Long(ProxmoxFields.Mem),
+            answer.Long(ProxmoxFields.MaxMem), answer.Long(ProxmoxFields.MaxDisk));
     }
 
     /// <inheritdoc />
     public async Task<IReadOnlyList<ProxmoxTrafficSample>> GetTrafficAsync(string node, int vmid, CancellationToken ct)
     {
-        var reply = await SendAsync(Get("GetTraffic", ProxmoxPaths.History(node, vmid),
-            Pair("timeframe", "month"), Pair("cf", "AVERAGE")), ct);
+        var reply = await SendAsync(Get(ProxmoxOperations.GetTraffic, ProxmoxPaths.History(node, vmid),
+            Pair(ProxmoxFields.Timeframe, ProxmoxFields.TimeframeMonth), Pair(ProxmoxFields.ConsolidationFunction, ProxmoxFields.Average)), ct);
         var samples = new List<ProxmoxTrafficSample>();
         foreach (var item in reply.Items)
         {
             // An entry without a time is skipped rather than failing the whole series.
-            if (item.Long("time") is not { } seconds)
+            if (item.Long(ProxmoxFields.SampleTime) is not { } seconds)
             {
                 continue;
             }
-            var inbound = item.Number("netin");
-            var outbound = item.Number("netout");
+            var inbound = item.Number(ProxmoxFields.NetIn);
+            var outbound = item.Number(ProxmoxFields.NetOut);
             // A sample with neither counter keeps null traffic. With only one counter, the missing
             // side counts as zero: netin 100 and no netout give 100.
             samples.Add(new ProxmoxTrafficSample(seconds, inbound is null && outbound is null ? null : (inbound ?? 0) + (outbound ?? 0)));
@@ -102,11 +101,11 @@ internal sealed class ProxmoxApiClient(HttpClient http, ProxmoxEndpoint endpoint
     /// <inheritdoc />
     public async Task<int> NextIdAsync(CancellationToken ct)
     {
-        var reply = await SendAsync(Get("NextId", "cluster/nextid"), ct);
+        var reply = await SendAsync(Get(ProxmoxOperations.NextId, ProxmoxPaths.NextId), ct);
         // The id is taken from the answer's bare value, not from a field of an object.
         if (!ProxmoxVmIds.TryParse(reply.Value, out var vmid))
         {
-            throw Malformed("NextId", reply.Status, "the answer holds no machine id");
+            throw Malformed(ProxmoxOperations.NextId, reply.Status, ProxmoxProblems.NoMachineId);
         }
         return vmid;
     }
@@ -116,18 +115,18 @@ internal sealed class ProxmoxApiClient(HttpClient http, ProxmoxEndpoint endpoint
     {
         var arguments = new List<KeyValuePair<string, string>>
         {
-            Pair("newid", ProxmoxVmIds.Format(order.NewVmid)),
-            Pair("full", "1"),
-            Pair("description", order.Description),
+            Pair(ProxmoxFields.NewId, ProxmoxVmIds.Format(order.NewVmid)),
+            Pair(ProxmoxFields.Full, ProxmoxFields.On),
+            Pair(ProxmoxFields.Description, order.Description),
         };
         // The name is sent only when given, while the description is always sent.
         if (order.Name is { } name)
         {
-            arguments.Add(Pair("name", name));
+            arguments.Add(Pair(ProxmoxFields.Name, name));
         }
         AddPlacement(arguments, node, order.Placement);
-        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Post, "Clone", ProxmoxPaths.Clone(node, templateVmid), arguments), ct);
-        return TaskOf(node, reply, "Clone");
+        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Post, ProxmoxOperations.Clone, ProxmoxPaths.Clone(node, templateVmid), arguments), ct);
+        return TaskOf(node, reply, ProxmoxOperations.Clone);
     }
 
     /// <inheritdoc />
@@ -140,41 +139,41 @@ internal sealed class ProxmoxApiClient(HttpClient http, ProxmoxEndpoint endpoint
         {
             // Invariant culture keeps the digits and the minus sign free of the host's culture
             // settings. The same holds for every number formatted this way below.
-            arguments.Add(Pair("cores", cores.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+            arguments.Add(Pair(ProxmoxFields.Cores, cores.ToString(System.Globalization.CultureInfo.InvariantCulture)));
         }
         if (change.MemoryMiB is { } memory)
         {
-            arguments.Add(Pair("memory", memory.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+            arguments.Add(Pair(ProxmoxFields.Memory, memory.ToString(System.Globalization.CultureInfo.InvariantCulture)));
         }
         if (change.Tags is not null)
         {
-            arguments.Add(Pair("tags", change.Tags));
+            arguments.Add(Pair(ProxmoxFields.Tags, change.Tags));
         }
         if (change.CloudInitUser is not null)
         {
-            arguments.Add(Pair("ciuser", change.CloudInitUser));
+            arguments.Add(Pair(ProxmoxFields.CloudInitUser, change.CloudInitUser));
         }
         if (change.CloudInitPassword is not null)
         {
-            arguments.Add(Pair("cipassword", change.CloudInitPassword));
+            arguments.Add(Pair(ProxmoxFields.CloudInitPassword, change.CloudInitPassword));
         }
         if (change.SshPublicKey is not null)
         {
             // The key is percent-encoded here and then again by the form encoding, so it travels
             // encoded twice. Removing either step changes the text the server decodes.
-            arguments.Add(Pair("sshkeys", Uri.EscapeDataString(change.SshPublicKey)));
+            arguments.Add(Pair(ProxmoxFields.SshKeys, Uri.EscapeDataString(change.SshPublicKey)));
         }
         if (change.Net0 is not null)
         {
-            arguments.Add(Pair("net0", change.Net0));
+            arguments.Add(Pair(ProxmoxFields.Net0, change.Net0));
         }
         if (change.CpuLimit is { } cpuLimit)
         {
-            arguments.Add(Pair("cpulimit", cpuLimit.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+            arguments.Add(Pair(ProxmoxFields.CpuLimit, cpuLimit.ToString(System.Globalization.CultureInfo.InvariantCulture)));
         }
         if (change.CpuUnits is { } cpuUnits)
         {
-            arguments.Add(Pair("cpuunits", cpuUnits.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+            arguments.Add(Pair(ProxmoxFields.CpuUnits, cpuUnits.ToString(System.Globalization.CultureInfo.InvariantCulture)));
         }
         // The disk is written only when both its key and its spec are set. Either one alone is
         // ignored.
@@ -184,17 +183,17 @@ internal sealed class ProxmoxApiClient(HttpClient http, ProxmoxEndpoint endpoint
         }
         if (change.IpConfig is not null)
         {
-            arguments.Add(Pair("ipconfig0", change.IpConfig));
+            arguments.Add(Pair(ProxmoxFields.IpConfig0, change.IpConfig));
         }
         if (change.Nameserver is not null)
         {
-            arguments.Add(Pair("nameserver", change.Nameserver));
+            arguments.Add(Pair(ProxmoxFields.Nameserver, change.Nameserver));
         }
         if (change.SearchDomain is not null)
         {
-            arguments.Add(Pair("searchdomain", change.SearchDomain));
+            arguments.Add(Pair(ProxmoxFields.SearchDomain, change.SearchDomain));
         }
-        await SendAsync(new ProxmoxCall(HttpMethod.Put, "ChangeConfig", ProxmoxPaths.Config(node, vmid), arguments), ct);
+        await SendAsync(new ProxmoxCall(HttpMethod.Put, ProxmoxOperations.ChangeConfig, ProxmoxPaths.Config(node, vmid), arguments), ct);
     }
 
     /// <inheritdoc />
@@ -203,35 +202,35 @@ internal sealed class ProxmoxApiClient(HttpClient http, ProxmoxEndpoint endpoint
         // The size goes out as whole GiB with a G suffix, so 40 becomes "40G".
         var arguments = new List<KeyValuePair<string, string>>
         {
-            Pair("disk", diskKey),
-            Pair("size", sizeGiB.ToString(System.Globalization.CultureInfo.InvariantCulture) + "G"),
+            Pair(ProxmoxFields.Disk, diskKey),
+            Pair(ProxmoxFields.Size, sizeGiB.ToString(System.Globalization.CultureInfo.InvariantCulture) + ProxmoxFields.GibUnit),
         };
-        await SendAsync(new ProxmoxCall(HttpMethod.Put, "ResizeDisk", ProxmoxPaths.Resize(node, vmid), arguments), ct);
+        await SendAsync(new ProxmoxCall(HttpMethod.Put, ProxmoxOperations.ResizeDisk, ProxmoxPaths.Resize(node, vmid), arguments), ct);
     }
 
     /// <inheritdoc />
     public async Task<ProxmoxTask> StartAsync(string node, int vmid, CancellationToken ct)
     {
-        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Post, "Start", ProxmoxPaths.Start(node, vmid)), ct);
-        return TaskOf(node, reply, "Start");
+        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Post, ProxmoxOperations.Start, ProxmoxPaths.Start(node, vmid)), ct);
+        return TaskOf(node, reply, ProxmoxOperations.Start);
     }
 
     /// <inheritdoc />
     public async Task<ProxmoxTask> ShutdownAsync(string node, int vmid, CancellationToken ct)
     {
         // forceStop powers the machine off if the guest ignores the signal.
-        var arguments = new List<KeyValuePair<string, string>> { Pair("timeout", "30"), Pair("forceStop", "1") };
-        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Post, "Shutdown", ProxmoxPaths.Shutdown(node, vmid), arguments), ct);
-        return TaskOf(node, reply, "Shutdown");
+        var arguments = new List<KeyValuePair<string, string>> { Pair(ProxmoxFields.Timeout, ProxmoxFields.GuestTimeoutSeconds), Pair(ProxmoxFields.ForceStop, ProxmoxFields.On) };
+        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Post, ProxmoxOperations.Shutdown, ProxmoxPaths.Shutdown(node, vmid), arguments), ct);
+        return TaskOf(node, reply, ProxmoxOperations.Shutdown);
     }
 
     /// <inheritdoc />
     public async Task<ProxmoxTask> RebootAsync(string node, int vmid, CancellationToken ct)
     {
         // The timeout bounds the guest's wait for its own powerdown.
-        var arguments = new List<KeyValuePair<string, string>> { Pair("timeout", "30") };
-        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Post, "Reboot", ProxmoxPaths.Reboot(node, vmid), arguments), ct);
-        return TaskOf(node, reply, "Reboot");
+        var arguments = new List<KeyValuePair<string, string>> { Pair(ProxmoxFields.Timeout, ProxmoxFields.GuestTimeoutSeconds) };
+        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Post, ProxmoxOperations.Reboot, ProxmoxPaths.Reboot(node, vmid), arguments), ct);
+        return TaskOf(node, reply, ProxmoxOperations.Reboot);
     }
 
     /// <inheritdoc />
@@ -239,19 +238,19 @@ internal sealed class ProxmoxApiClient(HttpClient http, ProxmoxEndpoint endpoint
     {
         var arguments = new List<KeyValuePair<string, string>>
         {
-            Pair("purge", "1"),
-            Pair("destroy-unreferenced-disks", "1"),
+            Pair(ProxmoxFields.Purge, ProxmoxFields.On),
+            Pair(ProxmoxFields.DestroyUnreferencedDisks, ProxmoxFields.On),
         };
-        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Delete, "Delete", ProxmoxPaths.Machine(node, vmid), arguments), ct);
-        return TaskOf(node, reply, "Delete");
+        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Delete, ProxmoxOperations.Delete, ProxmoxPaths.Machine(node, vmid), arguments), ct);
+        return TaskOf(node, reply, ProxmoxOperations.Delete);
     }
 
     /// <inheritdoc />
     public async Task<IReadOnlyList<ProxmoxSnapshot>> ListSnapshotsAsync(string node, int vmid, CancellationToken ct)
     {
-        var reply = await SendAsync(Get("ListSnapshots", ProxmoxPaths.Snapshots(node, vmid)), ct);
+        var reply = await SendAsync(Get(ProxmoxOperations.ListSnapshots, ProxmoxPaths.Snapshots(node, vmid)), ct);
         return reply.Items
-            .Where(item => !string.Equals(item.Text("name"), "current", StringComparison.Ordinal))
+            .Where(item => !string.Equals(item.Text(ProxmoxFields.Name), ProxmoxFields.CurrentSnapshot, StringComparison.Ordinal))
             .Select(item => ToSnapshot(item, reply.Status))
             .ToList();
     }
@@ -259,30 +258,30 @@ internal sealed class ProxmoxApiClient(HttpClient http, ProxmoxEndpoint endpoint
     /// <inheritdoc />
     public async Task<ProxmoxTask> CreateSnapshotAsync(string node, int vmid, string name, CancellationToken ct)
     {
-        var arguments = new List<KeyValuePair<string, string>> { Pair("snapname", name) };
-        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Post, "CreateSnapshot", ProxmoxPaths.Snapshots(node, vmid), arguments), ct);
-        return TaskOf(node, reply, "CreateSnapshot");
+        var arguments = new List<KeyValuePair<string, string>> { Pair(ProxmoxFields.SnapName, name) };
+        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Post, ProxmoxOperations.CreateSnapshot, ProxmoxPaths.Snapshots(node, vmid), arguments), ct);
+        return TaskOf(node, reply, ProxmoxOperations.CreateSnapshot);
     }
 
     /// <inheritdoc />
     public async Task<ProxmoxTask> DeleteSnapshotAsync(string node, int vmid, string name, CancellationToken ct)
     {
-        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Delete, "DeleteSnapshot", ProxmoxPaths.Snapshot(node, vmid, name)), ct);
-        return TaskOf(node, reply, "DeleteSnapshot");
+        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Delete, ProxmoxOperations.DeleteSnapshot, ProxmoxPaths.Snapshot(node, vmid, name)), ct);
+        return TaskOf(node, reply, ProxmoxOperations.DeleteSnapshot);
     }
 
     /// <inheritdoc />
     public async Task<ProxmoxTask> RollbackSnapshotAsync(string node, int vmid, string name, CancellationToken ct)
     {
-        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Post, "RollbackSnapshot", ProxmoxPaths.Rollback(node, vmid, name)), ct);
-        return TaskOf(node, reply, "RollbackSnapshot");
+        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Post, ProxmoxOperations.RollbackSnapshot, ProxmoxPaths.Rollback(node, vmid, name)), ct);
+        return TaskOf(node, reply, ProxmoxOperations.RollbackSnapshot);
     }
 
     /// <inheritdoc />
     public async Task<IReadOnlyList<ProxmoxBackup>> ListBackupsAsync(string node, string storage, int vmid, CancellationToken ct)
     {
-        var reply = await SendAsync(Get("ListBackups", ProxmoxPaths.StorageContent(node, storage),
-            Pair("content", "backup"), Pair("vmid", ProxmoxVmIds.Format(vmid))), ct);
+        var reply = await SendAsync(Get(ProxmoxOperations.ListBackups, ProxmoxPaths.StorageContent(node, storage),
+            Pair(ProxmoxFields.Content, ProxmoxFields.ContentBackup), Pair(ProxmoxFields.Vmid, ProxmoxVmIds.Format(vmid))), ct);
         return reply.Items.Select(item => ToBackup(item, reply.Status)).ToList();
     }
 
@@ -291,20 +290,20 @@ internal sealed class ProxmoxApiClient(HttpClient http, ProxmoxEndpoint endpoint
     {
         var arguments = new List<KeyValuePair<string, string>>
         {
-            Pair("vmid", ProxmoxVmIds.Format(vmid)),
-            Pair("storage", storage),
-            Pair("mode", "snapshot"),
-            Pair("compress", "zstd"),
-            Pair("notes-template", notes),
+            Pair(ProxmoxFields.Vmid, ProxmoxVmIds.Format(vmid)),
+            Pair(ProxmoxFields.Storage, storage),
+            Pair(ProxmoxFields.Mode, ProxmoxFields.ModeSnapshot),
+            Pair(ProxmoxFields.Compress, ProxmoxFields.CompressZstd),
+            Pair(ProxmoxFields.NotesTemplate, notes),
         };
-        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Post, "StartBackup", ProxmoxPaths.VzDump(node), arguments), ct);
-        return TaskOf(node, reply, "StartBackup");
+        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Post, ProxmoxOperations.StartBackup, ProxmoxPaths.VzDump(node), arguments), ct);
+        return TaskOf(node, reply, ProxmoxOperations.StartBackup);
     }
 
     /// <inheritdoc />
     public async Task<ProxmoxTask?> DeleteBackupAsync(string node, string storage, string volid, CancellationToken ct)
     {
-        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Delete, "DeleteBackup", ProxmoxPaths.StorageVolume(node, storage, volid)), ct);
+        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Delete, ProxmoxOperations.DeleteBackup, ProxmoxPaths.StorageVolume(node, storage, volid)), ct);
         // Unlike TaskOf, an answer without a task id is not a fault here. The caller gets null and
         // has no task to wait on.
         return string.IsNullOrWhiteSpace(reply.Value) ? null : new ProxmoxTask(node, reply.Value!);
@@ -315,20 +314,20 @@ internal sealed class ProxmoxApiClient(HttpClient http, ProxmoxEndpoint endpoint
     {
         var arguments = new List<KeyValuePair<string, string>>
         {
-            Pair("vmid", ProxmoxVmIds.Format(vmid)),
-            Pair("archive", volid),
-            Pair("force", "1"),
+            Pair(ProxmoxFields.Vmid, ProxmoxVmIds.Format(vmid)),
+            Pair(ProxmoxFields.Archive, volid),
+            Pair(ProxmoxFields.Force, ProxmoxFields.On),
         };
-        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Post, "RestoreBackup", ProxmoxPaths.NodeMachines(node), arguments), ct);
-        return TaskOf(node, reply, "RestoreBackup");
+        var reply = await SendAsync(new ProxmoxCall(HttpMethod.Post, ProxmoxOperations.RestoreBackup, ProxmoxPaths.NodeMachines(node), arguments), ct);
+        return TaskOf(node, reply, ProxmoxOperations.RestoreBackup);
     }
 
     /// <inheritdoc />
     public async Task<ProxmoxFirewallOptions> GetFirewallOptionsAsync(string node, int vmid, CancellationToken ct)
     {
-        var reply = await SendAsync(Get("GetFirewallOptions", ProxmoxPaths.FirewallOptions(node, vmid)), ct);
+        var reply = await SendAsync(Get(ProxmoxOperations.GetFirewallOptions, ProxmoxPaths.FirewallOptions(node, vmid)), ct);
         return ProxmoxFirewallMapping.OptionsOf(reply.Object
-            ?? throw Malformed("GetFirewallOptions", reply.Status, "the answer holds no firewall options"));
+            ?? throw Malformed(ProxmoxOperations.GetFirewallOptions, reply.Status, ProxmoxProblems.NoFirewallOptions));
     }
 
     /// <inheritdoc />
@@ -336,48 +335,48 @@ internal sealed class ProxmoxApiClient(HttpClient http, ProxmoxEndpoint endpoint
     {
         var arguments = new List<KeyValuePair<string, string>>
         {
-            Pair("enable", "1"),
-            Pair("policy_in", "ACCEPT"),
-            Pair("policy_out", "ACCEPT"),
+            Pair(ProxmoxFields.Enable, ProxmoxFields.On),
+            Pair(ProxmoxFields.PolicyIn, ProxmoxFields.PolicyAccept),
+            Pair(ProxmoxFields.PolicyOut, ProxmoxFields.PolicyAccept),
         };
-        await SendAsync(new ProxmoxCall(HttpMethod.Put, "OpenFirewall", ProxmoxPaths.FirewallOptions(node, vmid), arguments), ct);
+        await SendAsync(new ProxmoxCall(HttpMethod.Put, ProxmoxOperations.OpenFirewall, ProxmoxPaths.FirewallOptions(node, vmid), arguments), ct);
     }
 
     /// <inheritdoc />
     public async Task<IReadOnlyList<ProxmoxFirewallEntry>> ListFirewallRulesAsync(string node, int vmid, CancellationToken ct)
     {
-        var reply = await SendAsync(Get("ListFirewallRules", ProxmoxPaths.FirewallRules(node, vmid)), ct);
+        var reply = await SendAsync(Get(ProxmoxOperations.ListFirewallRules, ProxmoxPaths.FirewallRules(node, vmid)), ct);
         return reply.Items.Select(item => ToFirewallEntry(item, reply.Status)).ToList();
     }
 
     /// <inheritdoc />
     public Task AddFirewallRuleAsync(string node, int vmid, VirtualServerFirewallRule rule, CancellationToken ct) =>
-        SendAsync(new ProxmoxCall(HttpMethod.Post, "AddFirewallRule", ProxmoxPaths.FirewallRules(node, vmid),
+        SendAsync(new ProxmoxCall(HttpMethod.Post, ProxmoxOperations.AddFirewallRule, ProxmoxPaths.FirewallRules(node, vmid),
             ProxmoxFirewallMapping.ArgumentsOf(rule)), ct);
 
     /// <inheritdoc />
     public Task DeleteFirewallRuleAsync(string node, int vmid, int position, CancellationToken ct) =>
-        SendAsync(new ProxmoxCall(HttpMethod.Delete, "DeleteFirewallRule", ProxmoxPaths.FirewallRule(node, vmid, position)), ct);
+        SendAsync(new ProxmoxCall(HttpMethod.Delete, ProxmoxOperations.DeleteFirewallRule, ProxmoxPaths.FirewallRule(node, vmid, position)), ct);
 
     /// <inheritdoc />
     public async Task<ProxmoxTaskState> GetTaskStateAsync(ProxmoxTask task, CancellationToken ct)
     {
-        var reply = await SendAsync(Get("GetTask", ProxmoxPaths.TaskStatus(task)), ct);
-        var answer = reply.Object ?? throw Malformed("GetTask", reply.Status, "the answer holds no task status");
-        var status = answer.Text("status");
-        if (string.Equals(status, "running", StringComparison.Ordinal))
+        var reply = await SendAsync(Get(ProxmoxOperations.GetTask, ProxmoxPaths.TaskStatus(task)), ct);
+        var answer = reply.Object ?? throw Malformed(ProxmoxOperations.GetTask, reply.Status, ProxmoxProblems.NoTaskStatus);
+        var status = answer.Text(ProxmoxFields.Status);
+        if (string.Equals(status, ProxmoxFields.StatusRunning, StringComparison.Ordinal))
         {
             return ProxmoxTaskState.Running;
         }
         // Any status other than running or stopped, including none at all, is treated as a
         // malformed answer rather than guessed.
-        if (!string.Equals(status, "stopped", StringComparison.Ordinal))
+        if (!string.Equals(status, ProxmoxFields.StatusStopped, StringComparison.Ordinal))
         {
-            throw Malformed("GetTask", reply.Status, "the task status is neither running nor stopped");
+            throw Malformed(ProxmoxOperations.GetTask, reply.Status, ProxmoxProblems.UnknownTaskStatus);
         }
         // A stopped task with no exit status counts as failed. Only OK or a text starting with
         // WARNINGS, matched case-sensitively, counts as success.
-        return IsSuccess(answer.Text("exitstatus")) ? ProxmoxTaskState.Succeeded : ProxmoxTaskState.Failed;
+        return IsSuccess(answer.Text(ProxmoxFields.ExitStatus)) ? ProxmoxTaskState.Succeeded : ProxmoxTaskState.Failed;
     }
 
     private static void AddPlacement(List<KeyValuePair<string, string>> arguments, string templateNode, ProxmoxPlacement? placement)
@@ -389,20 +388,20 @@ internal sealed class ProxmoxApiClient(HttpClient http, ProxmoxEndpoint endpoint
         }
         if (placement.Storage is { } storage)
         {
-            arguments.Add(Pair("storage", storage));
+            arguments.Add(Pair(ProxmoxFields.Storage, storage));
         }
         if (placement.Pool is { } pool)
         {
-            arguments.Add(Pair("pool", pool));
+            arguments.Add(Pair(ProxmoxFields.Pool, pool));
         }
         if (placement.Format is { } format)
         {
-            arguments.Add(Pair("format", format));
+            arguments.Add(Pair(ProxmoxFields.Format, format));
         }
         // A placement away from the template's node sends the clone to its target node.
         if (placement.MovesFrom(templateNode) && placement.TargetNode is { } target)
         {
-            arguments.Add(Pair("target", target));
+            arguments.Add(Pair(ProxmoxFields.Target, target));
         }
     }
 
@@ -426,18 +425,18 @@ internal sealed class ProxmoxApiClient(HttpClient http, ProxmoxEndpoint endpoint
         {
             return new ProxmoxTask(node, reply.Value!);
         }
-        throw Malformed(operation, reply.Status, "the answer holds no task id");
+        throw Malformed(operation, reply.Status, ProxmoxProblems.NoTaskId);
     }
 
-    private static bool IsQemu(ProxmoxObjectWire item) => string.Equals(item.Text("type"), "qemu", StringComparison.Ordinal);
+    private static bool IsQemu(ProxmoxObjectWire item) => string.Equals(item.Text(ProxmoxFields.Type), ProxmoxFields.TypeQemu, StringComparison.Ordinal);
 
     private static ProxmoxVm ToMachine(ProxmoxObjectWire item, int status)
     {
         // One entry without a vmid or a node fails the whole listing rather than being skipped.
-        var vmid = item.Integer("vmid") ?? throw Malformed("ListMachines", status, "an entry holds no machine id");
-        var node = item.Text("node") ?? throw Malformed("ListMachines", status, "an entry holds no node");
-        return new ProxmoxVm(vmid, node, item.Text("name"), PowerOf(item.Text("status")), item.Flag("template"),
-            item.Text("tags"), item.Integer("maxcpu"), item.Long("maxmem"), item.Long("maxdisk"));
+        var vmid = item.Integer(ProxmoxFields.Vmid) ?? throw Malformed(ProxmoxOperations.ListMachines, status, ProxmoxProblems.EntryWithoutId);
+        var node = item.Text(ProxmoxFields.Node) ?? throw Malformed(ProxmoxOperations.ListMachines, status, ProxmoxProblems.EntryWithoutNode);
+        return new ProxmoxVm(vmid, node, item.Text(ProxmoxFields.Name), PowerOf(item.Text(ProxmoxFields.Status)), item.Flag(ProxmoxFields.Template),
+            item.Text(ProxmoxFields.Tags), item.Integer(ProxmoxFields.MaxCpu), item.Long(ProxmoxFields.MaxMem), item.Long(ProxmoxFields.MaxDisk));
     }
 
     /// <summary>
@@ -445,23 +444,23 @@ internal sealed class ProxmoxApiClient(HttpClient http, ProxmoxEndpoint endpoint
     /// and backup readers.
     /// </summary>
     private static ProxmoxSnapshot ToSnapshot(ProxmoxObjectWire item, int status) =>
-        new(item.Text("name") ?? throw Malformed("ListSnapshots", status, "an entry holds no name, volume or position"),
-            EpochOf(item.Long("snaptime")));
+        new(item.Text(ProxmoxFields.Name) ?? throw Malformed(ProxmoxOperations.ListSnapshots, status, ProxmoxProblems.EntryWithoutKey),
+            EpochOf(item.Long(ProxmoxFields.SnapTime)));
 
     private static ProxmoxFirewallEntry ToFirewallEntry(ProxmoxObjectWire item, int status)
     {
-        var position = item.Integer("pos")
-            ?? throw Malformed("ListFirewallRules", status, "an entry holds no name, volume or position");
+        var position = item.Integer(ProxmoxFields.Position)
+            ?? throw Malformed(ProxmoxOperations.ListFirewallRules, status, ProxmoxProblems.EntryWithoutKey);
         return new ProxmoxFirewallEntry(position, ProxmoxFirewallMapping.ManagedRule(item));
     }
 
     private static ProxmoxBackup ToBackup(ProxmoxObjectWire item, int status)
     {
-        var volid = item.Text("volid") ?? throw Malformed("ListBackups", status, "an entry holds no name, volume or position");
+        var volid = item.Text(ProxmoxFields.Volid) ?? throw Malformed(ProxmoxOperations.ListBackups, status, ProxmoxProblems.EntryWithoutKey);
         // When the entry lacks a vmid, it falls back to the one ProxmoxBackup.VmidOfVolume derives
         // from the volume id.
-        return new ProxmoxBackup(volid, item.Integer("vmid") ?? ProxmoxBackup.VmidOfVolume(volid), item.Text("notes"),
-            EpochOf(item.Long("ctime")), item.Long("size"));
+        return new ProxmoxBackup(volid, item.Integer(ProxmoxFields.Vmid) ?? ProxmoxBackup.VmidOfVolume(volid), item.Text(ProxmoxFields.Notes),
+            EpochOf(item.Long(ProxmoxFields.CreationTime)), item.Long(ProxmoxFields.VolumeSize));
     }
 
     /// <summary>
@@ -476,16 +475,16 @@ internal sealed class ProxmoxApiClient(HttpClient http, ProxmoxEndpoint endpoint
     /// </summary>
     private static ProxmoxPower PowerOf(string? status) => status switch
     {
-        "running" => ProxmoxPower.Running,
-        "stopped" => ProxmoxPower.Stopped,
+        ProxmoxFields.StatusRunning => ProxmoxPower.Running,
+        ProxmoxFields.StatusStopped => ProxmoxPower.Stopped,
         _ => ProxmoxPower.Other,
     };
 
     // vzdump reports WARNINGS on success ("WARNINGS: 1").
     private static bool IsSuccess(string? exitStatus) =>
         exitStatus is not null &&
-        (string.Equals(exitStatus, "OK", StringComparison.Ordinal) ||
-         exitStatus.StartsWith("WARNINGS", StringComparison.Ordinal));
+        (string.Equals(exitStatus, ProxmoxFields.ExitOk, StringComparison.Ordinal) ||
+         exitStatus.StartsWith(ProxmoxFields.ExitWarningsPrefix, StringComparison.Ordinal));
 
     private async Task<ProxmoxReplyWire> SendAsync(ProxmoxCall call, CancellationToken ct)
     {
@@ -507,7 +506,7 @@ internal sealed class ProxmoxApiClient(HttpClient http, ProxmoxEndpoint endpoint
             using var response = await pluginHttp.SendAsync(http, message, HeadersTimeout, ct);
             // The final host is checked against the endpoint's base address before the status or
             // any byte of the body is looked at.
-            global::Hostpanel.Sdk.Plugins.Http.PluginHttp.EnsureFinalHost(response, endpoint.BaseAddress);
+            PluginHttp.EnsureFinalHost(response, endpoint.BaseAddress);
             var status = (int)response.StatusCode;
 
             // A refused token is reported apart from other faults of the call.
@@ -519,7 +518,7 @@ internal sealed class ProxmoxApiClient(HttpClient http, ProxmoxEndpoint endpoint
             // they would lose their own exception and surface as a plain ProxmoxApiException.
             if (!response.IsSuccessStatusCode)
             {
-                throw new ProxmoxApiException(call.Operation, status, "unexpected status");
+                throw new ProxmoxApiException(call.Operation, status, ProxmoxProblems.UnexpectedStatus);
             }
 
             // Meter while reading, so the limit is known before the memory is paid.
