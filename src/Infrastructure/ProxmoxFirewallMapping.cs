@@ -32,9 +32,9 @@ internal static class ProxmoxFirewallMapping
     /// <param name="wire">The reply object.</param>
     /// <returns>The options carried.</returns>
     public static ProxmoxFirewallOptions OptionsOf(ProxmoxObjectWire wire) => new(
-        wire.Flag("enable"),
-        PolicyOf(wire.Text("policy_in")),
-        PolicyOf(wire.Text("policy_out")));
+        wire.Flag(ProxmoxFields.Enable),
+        PolicyOf(wire.Text(ProxmoxFields.PolicyIn)),
+        PolicyOf(wire.Text(ProxmoxFields.PolicyOut)));
 
     /// <summary>
     /// Reads one reply item into a neutral rule, or leaves it <see langword="null"/> when the item carries a
@@ -46,9 +46,9 @@ internal static class ProxmoxFirewallMapping
     {
         // All three words are read before any check. A missing proto reads as Any, while an
         // unknown word in any of them gives null.
-        VirtualServerFirewallDirection? direction = DirectionOf(item.Text("type"));
-        VirtualServerFirewallAction? action = ActionOf(item.Text("action"));
-        VirtualServerFirewallProtocol? protocol = ProtocolOf(item.Text("proto"));
+        VirtualServerFirewallDirection? direction = DirectionOf(item.Text(ProxmoxFields.Type));
+        VirtualServerFirewallAction? action = ActionOf(item.Text(ProxmoxFields.RuleAction));
+        VirtualServerFirewallProtocol? protocol = ProtocolOf(item.Text(ProxmoxFields.RuleProtocol));
         if (!IsPlain(item) || direction is null || action is null || protocol is null)
         {
             return null;
@@ -56,7 +56,7 @@ internal static class ProxmoxFirewallMapping
 
         // Read as !TryPorts || (port present && not TCP/UDP). A port on an ICMP or Any rule is
         // refused rather than dropped, because dropping it would widen the rule.
-        if (!TryPorts(item.Text("dport"), out int? first, out int? last)
+        if (!TryPorts(item.Text(ProxmoxFields.DestinationPort), out int? first, out int? last)
             || first is not null && !HasPorts(protocol.Value))
         {
             return null;
@@ -66,7 +66,7 @@ internal static class ProxmoxFirewallMapping
         bool into = direction == VirtualServerFirewallDirection.In;
         // An inbound rule keeps its source as the neutral address and an outbound rule keeps its
         // destination, which ArgumentsOf mirrors when writing.
-        return !string.IsNullOrEmpty(item.Text(into ? "dest" : "source"))
+        return !string.IsNullOrEmpty(item.Text(into ? ProxmoxFields.Destination : ProxmoxFields.Source))
             ? null
             : new VirtualServerFirewallRule(
                 direction.Value,
@@ -74,8 +74,8 @@ internal static class ProxmoxFirewallMapping
                 protocol.Value,
                 first,
                 last,
-                item.Text(into ? "source" : "dest"),
-                item.Text("comment"));
+                item.Text(into ? ProxmoxFields.Source : ProxmoxFields.Destination),
+                item.Text(ProxmoxFields.Comment));
     }
 
     /// <summary>Spells one neutral rule as the arguments the add call takes.</summary>
@@ -90,33 +90,33 @@ internal static class ProxmoxFirewallMapping
         // unmanaged one on read.
         List<KeyValuePair<string, string>> arguments =
         [
-            Pair("type", DirectionWord(rule.Direction)),
-            Pair("action", ActionWord(rule.Action)),
-            Pair("enable", "1")
+            Pair(ProxmoxFields.Type, DirectionWord(rule.Direction)),
+            Pair(ProxmoxFields.RuleAction, ActionWord(rule.Action)),
+            Pair(ProxmoxFields.Enable, ProxmoxFields.On)
         ];
         // Any is spelled by leaving proto out, which ProtocolOf reads back as Any. ProtocolWord
         // throws on Any, so this guard is required.
         if (rule.Protocol != VirtualServerFirewallProtocol.Any)
         {
-            arguments.Add(Pair("proto", ProtocolWord(rule.Protocol)));
+            arguments.Add(Pair(ProxmoxFields.RuleProtocol, ProtocolWord(rule.Protocol)));
         }
 
         // PortTo is only written alongside PortFrom. For example, 8000 and 8080 become
         // "8000:8080", and 443 alone becomes "443".
         if (rule.PortFrom is { } first)
         {
-            arguments.Add(Pair("dport", PortsText(first, rule.PortTo)));
+            arguments.Add(Pair(ProxmoxFields.DestinationPort, PortsText(first, rule.PortTo)));
         }
 
         // A null address or description leaves the key out of the call entirely.
         if (rule.Address is not null)
         {
-            arguments.Add(Pair(into ? "source" : "dest", rule.Address));
+            arguments.Add(Pair(into ? ProxmoxFields.Source : ProxmoxFields.Destination, rule.Address));
         }
 
         if (rule.Description is not null)
         {
-            arguments.Add(Pair("comment", rule.Description));
+            arguments.Add(Pair(ProxmoxFields.Comment, rule.Description));
         }
 
         return arguments;
@@ -129,9 +129,9 @@ internal static class ProxmoxFirewallMapping
     /// <param name="item">The reply item.</param>
     /// <returns><see langword="true"/> when the item fits the neutral model.</returns>
     private static bool IsPlain(ProxmoxObjectWire item) =>
-        (item.Text("enable") is null || item.Flag("enable"))
-        && (string.IsNullOrEmpty(item.Text("log"))
-            || string.Equals(item.Text("log"), "nolog", StringComparison.Ordinal))
+        (item.Text(ProxmoxFields.Enable) is null || item.Flag(ProxmoxFields.Enable))
+        && (string.IsNullOrEmpty(item.Text(ProxmoxFields.RuleLog))
+            || string.Equals(item.Text(ProxmoxFields.RuleLog), ProxmoxFields.LogNone, StringComparison.Ordinal))
         && ProxmoxFields.RuleExtraMatches.All(key => string.IsNullOrEmpty(item.Text(key)));
 
     /// <summary>Tells the protocols whose destination port is a port rather than an ICMP type.</summary>
@@ -158,7 +158,7 @@ internal static class ProxmoxFirewallMapping
 
         // "80:90" splits into two parts and "1:2:3" into three, which is refused. "80:" leaves an
         // empty second part that TryPort refuses.
-        string[] parts = text.Split(':');
+        string[] parts = text.Split(ProxmoxFields.PortRangeSeparator);
         // NumberStyles.None also refuses signs and surrounding whitespace, so "+80" or " 80" is
         // not a port.
         if (parts.Length > 2 || !TryPort(parts[0], out int low))
@@ -197,16 +197,16 @@ internal static class ProxmoxFirewallMapping
     /// <returns>The string Proxmox reads and shows.</returns>
     private static string PortsText(int first, int? last) => last is null
         ? first.ToString(CultureInfo.InvariantCulture)
-        : $"{first.ToString(CultureInfo.InvariantCulture)}:{last.Value.ToString(CultureInfo.InvariantCulture)}";
+        : $"{first.ToString(CultureInfo.InvariantCulture)}{ProxmoxFields.PortRangeSeparator}{last.Value.ToString(CultureInfo.InvariantCulture)}";
 
     /// <summary>Reads a policy word, <see langword="null"/> for no policy.</summary>
     /// <param name="word">The word.</param>
     /// <returns>The policy, or <see langword="null"/> for one this code does not know.</returns>
     private static ProxmoxFirewallPolicy? PolicyOf(string? word) => word switch
     {
-        "ACCEPT" => ProxmoxFirewallPolicy.Accept,
-        "DROP" => ProxmoxFirewallPolicy.Drop,
-        "REJECT" => ProxmoxFirewallPolicy.Reject,
+        ProxmoxFields.PolicyAccept => ProxmoxFirewallPolicy.Accept,
+        ProxmoxFields.PolicyDrop => ProxmoxFirewallPolicy.Drop,
+        ProxmoxFields.PolicyReject => ProxmoxFirewallPolicy.Reject,
         _ => null
     };
 
@@ -215,8 +215,8 @@ internal static class ProxmoxFirewallMapping
     /// <returns>The direction, or <see langword="null"/> for one this code does not know.</returns>
     private static VirtualServerFirewallDirection? DirectionOf(string? word) => word switch
     {
-        "in" => VirtualServerFirewallDirection.In,
-        "out" => VirtualServerFirewallDirection.Out,
+        ProxmoxFields.RuleIn => VirtualServerFirewallDirection.In,
+        ProxmoxFields.RuleOut => VirtualServerFirewallDirection.Out,
         _ => null
     };
 
@@ -225,8 +225,8 @@ internal static class ProxmoxFirewallMapping
     /// <returns>The action, or <see langword="null"/> for one this code does not know.</returns>
     private static VirtualServerFirewallAction? ActionOf(string? word) => word switch
     {
-        "ACCEPT" => VirtualServerFirewallAction.Accept,
-        "DROP" => VirtualServerFirewallAction.Drop,
+        ProxmoxFields.PolicyAccept => VirtualServerFirewallAction.Accept,
+        ProxmoxFields.PolicyDrop => VirtualServerFirewallAction.Drop,
         _ => null
     };
 
@@ -237,9 +237,9 @@ internal static class ProxmoxFirewallMapping
         ? VirtualServerFirewallProtocol.Any
         : word switch
         {
-            "tcp" => VirtualServerFirewallProtocol.Tcp,
-            "udp" => VirtualServerFirewallProtocol.Udp,
-            "icmp" => VirtualServerFirewallProtocol.Icmp,
+            ProxmoxFields.ProtocolTcp => VirtualServerFirewallProtocol.Tcp,
+            ProxmoxFields.ProtocolUdp => VirtualServerFirewallProtocol.Udp,
+            ProxmoxFields.ProtocolIcmp => VirtualServerFirewallProtocol.Icmp,
             _ => null
         };
 
@@ -249,8 +249,8 @@ internal static class ProxmoxFirewallMapping
     /// <exception cref="InvalidOperationException">A value the closed set does not carry.</exception>
     private static string DirectionWord(VirtualServerFirewallDirection direction) => direction switch
     {
-        VirtualServerFirewallDirection.In => "in",
-        VirtualServerFirewallDirection.Out => "out",
+        VirtualServerFirewallDirection.In => ProxmoxFields.RuleIn,
+        VirtualServerFirewallDirection.Out => ProxmoxFields.RuleOut,
         _ => throw new InvalidOperationException(UnknownValueMessage)
     };
 
@@ -260,8 +260,8 @@ internal static class ProxmoxFirewallMapping
     /// <exception cref="InvalidOperationException">A value the closed set does not carry.</exception>
     private static string ActionWord(VirtualServerFirewallAction action) => action switch
     {
-        VirtualServerFirewallAction.Accept => "ACCEPT",
-        VirtualServerFirewallAction.Drop => "DROP",
+        VirtualServerFirewallAction.Accept => ProxmoxFields.PolicyAccept,
+        VirtualServerFirewallAction.Drop => ProxmoxFields.PolicyDrop,
         _ => throw new InvalidOperationException(UnknownValueMessage)
     };
 
@@ -271,9 +271,9 @@ internal static class ProxmoxFirewallMapping
     /// <exception cref="InvalidOperationException">A value the closed set does not carry.</exception>
     private static string ProtocolWord(VirtualServerFirewallProtocol protocol) => protocol switch
     {
-        VirtualServerFirewallProtocol.Tcp => "tcp",
-        VirtualServerFirewallProtocol.Udp => "udp",
-        VirtualServerFirewallProtocol.Icmp => "icmp",
+        VirtualServerFirewallProtocol.Tcp => ProxmoxFields.ProtocolTcp,
+        VirtualServerFirewallProtocol.Udp => ProxmoxFields.ProtocolUdp,
+        VirtualServerFirewallProtocol.Icmp => ProxmoxFields.ProtocolIcmp,
         _ => throw new InvalidOperationException(UnknownValueMessage)
     };
 

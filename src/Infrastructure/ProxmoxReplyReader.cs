@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Renrelia.Hostpanel.Plugins.Proxmox.Domain.Exceptions;
+using Renrelia.Hostpanel.Plugins.Proxmox.Infrastructure.Configuration;
 using Renrelia.Hostpanel.Plugins.Proxmox.Infrastructure.Dtos;
 
 using System;
@@ -34,7 +35,7 @@ internal static class ProxmoxReplyReader
         }
         catch (JsonException)
         {
-            throw new ProxmoxApiException(operation, httpStatus, "the answer is not JSON");
+            throw new ProxmoxApiException(operation, httpStatus, ProxmoxProblems.NotJson);
         }
 
         // Every kept value is copied into strings before the document is disposed, so the returned
@@ -44,9 +45,9 @@ internal static class ProxmoxReplyReader
             JsonElement root = document.RootElement;
             // A data member that is present but null passes this check and reads as an empty
             // reply.
-            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("data", out JsonElement data))
+            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty(ProxmoxFields.Data, out JsonElement data))
             {
-                throw new ProxmoxApiException(operation, httpStatus, "the answer is not an object with a data member");
+                throw new ProxmoxApiException(operation, httpStatus, ProxmoxProblems.NotTheApi);
             }
 
             // A string keeps its text and a number keeps its raw text unchanged, for example
@@ -119,8 +120,8 @@ internal static class ProxmoxReplyReader
     {
         JsonValueKind.String => value.GetString(),
         JsonValueKind.Number => value.GetRawText(),
-        JsonValueKind.True => "true",
-        JsonValueKind.False => "false",
+        JsonValueKind.True => ProxmoxFields.True,
+        JsonValueKind.False => ProxmoxFields.False,
         JsonValueKind.Object or JsonValueKind.Array or JsonValueKind.Null => null,
         _ => throw new InvalidOperationException(UnknownKindMessage)
     };

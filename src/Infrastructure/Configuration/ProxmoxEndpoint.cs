@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Net.Http.Headers;
 using Hostpanel.Sdk.Plugins.Provisioning;
+using Renrelia.Hostpanel.Plugins.Proxmox.Domain;
 using Microsoft.Extensions.Logging;
 
 namespace Renrelia.Hostpanel.Plugins.Proxmox.Infrastructure.Configuration;
@@ -15,7 +16,7 @@ internal sealed class ProxmoxEndpoint
     private const string ApiPath = "/api2/json/";
 
     // The port the management API listens on.
-    private const int ManagementPort = 8006;
+    private const int ManagementPort = ProxmoxConnectionDefaults.Port;
 
     // The separators of a query string.
     private const string QuerySeparator = "&";

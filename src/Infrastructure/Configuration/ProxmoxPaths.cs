@@ -2,7 +2,6 @@ namespace Renrelia.Hostpanel.Plugins.Proxmox.Infrastructure.Configuration;
 
 using System.Globalization;
 using Renrelia.Hostpanel.Plugins.Proxmox.Domain;
-using Renrelia.Hostpanel.Plugins.Proxmox.Infrastructure.Configuration;
 
 /// <summary>
 /// The request paths of each endpoint. Every path is relative to the management API's

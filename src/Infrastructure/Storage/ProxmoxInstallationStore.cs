@@ -15,7 +15,7 @@ internal sealed class ProxmoxInstallationStore(IPluginStore store) : IProxmoxIns
     /// <summary>
     /// Changing this key makes every existing installation mint a new identity.
     /// </summary>
-    private const string Column = "installation";
+    private const string Column = ProxmoxMarkKeys.Installation;
 
     /// <inheritdoc />
     public async Task<string> IdAsync(CancellationToken ct)

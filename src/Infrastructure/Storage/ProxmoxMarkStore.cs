@@ -21,7 +21,7 @@ internal sealed class ProxmoxMarkStore(IPluginStore store, int serverId) : IProx
 
     /// <inheritdoc />
     public Task SetAsync(int vmid, ProxmoxMark mark, CancellationToken ct) =>
-        store.SetAsync(ProxmoxMarkKeys.For(serverId, vmid, mark), "1", ct);
+        store.SetAsync(ProxmoxMarkKeys.For(serverId, vmid, mark), ProxmoxMarkKeys.SetValue, ct);
 
     /// <inheritdoc />
     public async Task ClearAsync(int vmid, ProxmoxMark mark, CancellationToken ct) =>
