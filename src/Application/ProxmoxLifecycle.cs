@@ -149,24 +149,24 @@ internal sealed class ProxmoxLifecycle(
 
         var boot = BootDiskOf(server.Config);
         // The disk only ever grows. A plan with a smaller disk leaves the current disk as it is.
-        var growBy = boot.SizeBytes < plan.DiskBytes;
+        var growDisk = boot.SizeBytes < plan.DiskBytes;
         // Cores and MemoryMiB are nullable here, so a configuration that states neither never
         // compares equal, and that counts as a size change.
-        var sizeNow = server.Config.Cores == plan.Cores && server.Config.MemoryMiB == plan.MemoryMiB;
+        var sizeMatches = server.Config.Cores == plan.Cores && server.Config.MemoryMiB == plan.MemoryMiB;
         // No network settings are passed, so a plan change rewrites the throttles in net0 but no
         // addressing.
         var limitsChange = LimitChange(server.Config, plan.EffectiveLimits, ProxmoxNetwork.None);
         // A pending restart means an earlier change stopped the machine and did not start it
         // again. Even with nothing else to change, the call is then not done yet.
-        if (!growBy && sizeNow && limitsChange.IsEmpty && !server.IsRestartPending)
+        if (!growDisk && sizeMatches && limitsChange.IsEmpty && !server.IsRestartPending)
             return PanelActionResult.AlreadyDone();
 
-        if (growBy)
+        if (growDisk)
             await api.ResizeDiskAsync(server.Vm.Node, server.Vm.Vmid, boot.Key, ProxmoxSizes.ToGiBCeiling(plan.DiskBytes), ct);
-        if (!sizeNow || !limitsChange.IsEmpty)
+        if (!sizeMatches || !limitsChange.IsEmpty)
         {
             // When only limits differ, cores and memory stay null and are not rewritten.
-            var change = sizeNow
+            var change = sizeMatches
                 ? limitsChange
                 : limitsChange with { Cores = plan.Cores, MemoryMiB = plan.MemoryMiB };
             await ChangeWhileStoppedAsync(server, change, ct);

@@ -36,16 +36,16 @@ internal static class ProxmoxNetworkInterface
     public static string WithFirewall(string net)
     {
         var parts = net.Split(PartSeparator).ToList();
-        var marked = parts.FindIndex(part => part.StartsWith(FirewallKey, StringComparison.Ordinal));
+        var index = parts.FindIndex(part => part.StartsWith(FirewallKey, StringComparison.Ordinal));
         // Only the first setting beginning "firewall=" is replaced. "bridge=vmbr0,firewall=0"
         // becomes "bridge=vmbr0,firewall=1", and "bridge=vmbr0" gains ",firewall=1" at its end.
-        if (marked < 0)
+        if (index < 0)
         {
             parts.Add(FirewallOn);
         }
         else
         {
-            parts[marked] = FirewallOn;
+            parts[index] = FirewallOn;
         }
 
         return string.Join(PartSeparator, parts);

@@ -63,10 +63,10 @@ internal static class ProxmoxFirewallMapping
         }
 
         // An address where none travels means the rule reads differently than the panel says.
-        bool into = direction == VirtualServerFirewallDirection.In;
+        bool inbound = direction == VirtualServerFirewallDirection.In;
         // An inbound rule keeps its source as the neutral address and an outbound rule keeps its
         // destination, which ArgumentsOf mirrors when writing.
-        return !string.IsNullOrEmpty(item.Text(into ? ProxmoxFields.Destination : ProxmoxFields.Source))
+        return !string.IsNullOrEmpty(item.Text(inbound ? ProxmoxFields.Destination : ProxmoxFields.Source))
             ? null
             : new VirtualServerFirewallRule(
                 direction.Value,
@@ -74,7 +74,7 @@ internal static class ProxmoxFirewallMapping
                 protocol.Value,
                 first,
                 last,
-                item.Text(into ? ProxmoxFields.Source : ProxmoxFields.Destination),
+                item.Text(inbound ? ProxmoxFields.Source : ProxmoxFields.Destination),
                 item.Text(ProxmoxFields.Comment));
     }
 
@@ -85,7 +85,7 @@ internal static class ProxmoxFirewallMapping
     {
         // The direction decides which of source or dest carries the address, the same choice
         // ManagedRule reads back, so a written rule reads back into the same field.
-        bool into = rule.Direction == VirtualServerFirewallDirection.In;
+        bool inbound = rule.Direction == VirtualServerFirewallDirection.In;
         // Rules are always written enabled, because IsPlain turns a disabled rule into an
         // unmanaged one on read.
         List<KeyValuePair<string, string>> arguments =
@@ -111,7 +111,7 @@ internal static class ProxmoxFirewallMapping
         // A null address or description leaves the key out of the call entirely.
         if (rule.Address is not null)
         {
-            arguments.Add(Pair(into ? ProxmoxFields.Source : ProxmoxFields.Destination, rule.Address));
+            arguments.Add(Pair(inbound ? ProxmoxFields.Source : ProxmoxFields.Destination, rule.Address));
         }
 
         if (rule.Description is not null)

@@ -15,22 +15,22 @@ internal sealed class ProxmoxInstallationStore(IPluginStore store) : IProxmoxIns
     /// <summary>
     /// Changing this key makes every existing installation mint a new identity.
     /// </summary>
-    private const string Column = ProxmoxMarkKeys.Installation;
+    private const string Key = ProxmoxMarkKeys.Installation;
 
     /// <inheritdoc />
     public async Task<string> IdAsync(CancellationToken ct)
     {
         // Only a missing value mints a new one. Any stored value is returned unchanged.
-        string? existing = await store.GetAsync(Column, ct);
+        string? existing = await store.GetAsync(Key, ct);
         if (existing is not null)
         {
             return existing;
         }
 
         string created = ProxmoxInstallationIds.Create();
-        await store.SetAsync(Column, created, ct);
+        await store.SetAsync(Key, created, ct);
 
         // Keep whichever is stored in case a concurrent call stored one first.
-        return await store.GetAsync(Column, ct) ?? created;
+        return await store.GetAsync(Key, ct) ?? created;
     }
 }
