@@ -71,7 +71,7 @@ internal sealed class ProxmoxSnapshots
         if (Holds(snapshots, name))
             return PanelActionResult.AlreadyDone();
 
-        // only now, when one really has to be taken.
+        // The lock is checked only now, when a snapshot really has to be taken.
         if (server.Config.IsLocked)
             return PanelActionResult.Pending();
 

@@ -3,7 +3,7 @@ namespace Renrelia.Hostpanel.Plugins.Proxmox.Domain;
 /// <summary>
 /// Edits a Proxmox property specification while leaving every part it does not name unchanged.
 ///
-/// WHY: rebuilding a property string from typed options the plugin does not fully model would
+/// Rebuilding a property string from typed options the plugin does not fully model would
 /// silently discard settings configured outside the panel.
 /// </summary>
 internal static class ProxmoxSpecText

@@ -25,7 +25,7 @@ internal sealed record ProxmoxTiming(TimeSpan PollInterval, TimeSpan Timeout)
     public static ProxmoxTiming Default { get; } =
         new(TimeSpan.FromSeconds(DefaultPollSeconds), TimeSpan.FromSeconds(DefaultTimeoutSeconds));
 
-    /// <summary>Builds the timing from the raw "task_timeout" setting; blank keeps the defaults.</summary>
+    /// <summary>Builds the timing from the raw "task_timeout_seconds" setting; blank keeps the defaults.</summary>
     /// <exception cref="ProxmoxSettingException">
     ///     The setting is not a whole number of seconds within the allowed range.
     /// </exception>

@@ -9,8 +9,8 @@ internal static class ProxmoxTraffic
     /// Reduces a timeseries to the bytes transferred across its window.
     /// </summary>
     /// <remarks>
-    /// WHY a gap contributes nothing rather than being filled from a neighbouring rate: the panel
-    /// must not report traffic that was never measured.
+    /// A gap contributes nothing rather than being filled from a neighbouring rate, because the
+    /// panel must not report traffic that was never measured.
     /// </remarks>
     /// <returns>Null when no adjacent pair carries a usable rate, which is "not measured" and not "0".</returns>
     public static long? TotalBytes(IReadOnlyList<ProxmoxTrafficSample> samples)
